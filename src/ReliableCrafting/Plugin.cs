@@ -236,7 +236,7 @@ namespace ReliableCrafting
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 Logger.LogInfo("Reliable Crafting 1.0.0 loaded. Food from chests=" + FoodFromChests.Value + "; wardrobes=" + Wardrobes.Value + "; carts=" + Carts.Value + "; boats=" + Boats.Value + "; assisted inputs, fuel and vehicle storage require local ownership; remote carried food follows native input with pending-input and capacity checks.");
             }
-            catch (Exception ex) { Fault(ex); if (harmony != null) harmony.UnpatchSelf(); }
+            catch (Exception ex) { Fault(ex); if (harmony != null) harmony.UnpatchAll(Id); }
         }
 
         private void StorageSettingsChanged(object sender, EventArgs args)
@@ -465,7 +465,7 @@ namespace ReliableCrafting
 
         private void OnDestroy()
         {
-            CancelPending("plugin unloaded"); if (harmony != null) harmony.UnpatchSelf();
+            CancelPending("plugin unloaded"); if (harmony != null) harmony.UnpatchAll(Id);
             if (Storage != null) Storage.Dispose();
             if (Instance == this) Instance = null;
         }
