@@ -336,7 +336,7 @@ internal sealed class Storage : IDisposable
             if (chest == null || !entries.ContainsKey(chest) || !Allowed(chest, Player.m_localPlayer, plugin.Range.Value, false)) return false;
             var view = View(chest);
             if (view == null || !view.IsValid()) return false;
-            if (requests.TryGetValue(chest, out var pending)) { if (pending.TimedOut(Time.unscaledTime)) return false; continue; }
+            if (requests.TryGetValue(chest, out var pending)) { if (pending.TimedOut(Time.unscaledTime) || pending.Answered && !pending.Granted) return false; continue; }
             if (!view.IsOwner()) return false;
         }
         return true;
