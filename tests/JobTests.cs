@@ -30,7 +30,7 @@ public class JobTests
         Assert.Equal(7, world.Available("$item_wood"));
         Assert.NotSame(before, world.Plugin.Storage);
         UnityEngine.Object.Destroy(world.Loader);
-        Assert.Empty(Harmony.GetAllPatchedMethods().Where(method => Harmony.GetPatchInfo(method).Owners.Contains(Plugin.Id)));
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Contains(Plugin.Id));
     }
 
     [Fact]
