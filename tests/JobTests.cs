@@ -120,7 +120,7 @@ public class JobTests
     {
         var (world, chest) = Waiting();
         var view = chest.GetComponent<ZNetView>();
-        Assert.Equal("RPC_RequestOpen", view.m_sent.Single().Method);
+        Assert.Equal("RequestOpen", view.m_sent.Single().Method);
         Assert.Contains("Waiting for chest access; crafting will continue automatically.", world.Log);
         Assert.Equal(0f, world.Gui.m_craftTimer);
         // A click while waiting starts nothing.
@@ -343,7 +343,7 @@ public class JobTests
         world.Frame();
         Assert.True(Plugin.RequestChestAccess(chest, world.Player, 10f));
         Assert.False(Plugin.RequestChestAccess(remote, world.Player, 10f));
-        Assert.Equal("RPC_RequestOpen", remote.GetComponent<ZNetView>().m_sent.Single().Method);
+        Assert.Equal("RequestOpen", remote.GetComponent<ZNetView>().m_sent.Single().Method);
         Assert.False(Plugin.RequestChestAccess(chest, world.Player, 2f));
     }
 

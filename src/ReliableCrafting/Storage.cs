@@ -299,7 +299,7 @@ internal sealed class Storage : IDisposable
         accessRoutes.BeginAssisted(chest!);
         requests[chest!] = new OpenRequest { Owner = view.GetZDO().GetOwner(), Started = Time.unscaledTime }; Requests++;
         plugin.AccessLog("request sent", chest!, view.GetZDO().GetOwner());
-        view.InvokeRPC("RPC_RequestOpen", new object[] { player.GetPlayerID() });
+        view.InvokeRPC("RequestOpen", new object[] { player.GetPlayerID() });
         plugin.Tell(plugin.AutomaticCraftContext ? "Waiting for chest access; crafting will continue automatically." : "Requesting chest access; retry the action shortly."); return false;
     }
     /// <summary>

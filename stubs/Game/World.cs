@@ -107,7 +107,7 @@ public sealed class Container : MonoBehaviour
     /// </summary>
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        (m_rootObjectOverride ? m_rootObjectOverride : GetComponent<ZNetView>()).InvokeRPC("RPC_RequestOpen", ((Player)character).GetPlayerID());
+        (m_rootObjectOverride ? m_rootObjectOverride : GetComponent<ZNetView>()).InvokeRPC("RequestOpen", ((Player)character).GetPlayerID());
         return true;
     }
 
