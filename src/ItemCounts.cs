@@ -1,9 +1,4 @@
-using HarmonyLib;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 internal class ItemCounts
 {

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, TMPro, UnityEngine.EventSystems): only the
-// members that the plug-in calls, with plain behaviour. No rendering, physics or scene loading.
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, TMPro): only the members that the plug-in
+// calls, with plain behaviour. No rendering, physics or scene loading.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -140,11 +140,6 @@ namespace UnityEngine.UI
 {
     public sealed class Button : MonoBehaviour { public bool interactable = true; }
     public sealed class Image : MonoBehaviour { public Color color = Color.white; }
-}
-
-namespace UnityEngine.EventSystems
-{
-    public sealed class EventSystem { }
 }
 
 namespace TMPro

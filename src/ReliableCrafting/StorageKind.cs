@@ -1,6 +1,3 @@
-using System.Reflection.Emit;
-using HarmonyLib;
-
 namespace ReliableCrafting;
 
 /// <summary>
