@@ -223,7 +223,7 @@ namespace ReliableCrafting
     [HarmonyPatch(typeof(Container), "Interact")]
     internal static class ManualOpenPatch
     { private static void Prefix(Container __instance, Humanoid __0, bool __1)
-        { if (!__1 && (UnityEngine.Object)__0 == (UnityEngine.Object)Player.m_localPlayer && Plugin.Instance != null) Plugin.Instance.Storage.ManualOpen(__instance); } }
+        { if (!__1 && __0 == Player.m_localPlayer && Plugin.Instance != null) Plugin.Instance.Storage.ManualOpen(__instance); } }
 
     [HarmonyPatch(typeof(CookingStation), "OnInteract")]
     internal static class CookPatch
@@ -527,7 +527,7 @@ namespace ReliableCrafting
         {
             // Rebuilds at most every 0.5 seconds, unless the GUI, the storage object or its
             // refresh counter has changed.
-            if (gui == lastGui && (object)storage == (object)lastStorage && storage.Refreshes == lastRefreshes && Time.unscaledTime < nextCheck) return;
+            if (gui == lastGui && storage == lastStorage && storage.Refreshes == lastRefreshes && Time.unscaledTime < nextCheck) return;
             lastGui = gui; lastStorage = storage; lastRefreshes = storage.Refreshes; nextCheck = Time.unscaledTime + 0.5f;
             var rows = (System.Collections.IList)Rows.GetValue(gui);
             if (rows == null || rows.Count == 0) return;

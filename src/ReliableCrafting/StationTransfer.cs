@@ -62,7 +62,7 @@ internal static class StationTransfer
         string name = fuel.m_itemData.m_shared.m_name;
         // A supplied item of a different kind is left to the game's own handling.
         if (supplied != null && supplied.m_shared.m_name != name) return true;
-        var getter = AccessTools.Method(station.GetType(), "GetFuel", null, null)!;
+        var getter = AccessTools.Method(station.GetType(), "GetFuel")!;
         float before = (float)getter.Invoke(station, null)!;
         // The check requires at least one free unit of capacity. For example, capacity 10 with 9.5
         // fuel is refused, because 9.5 > 9.
@@ -76,7 +76,7 @@ internal static class StationTransfer
         // search is repeated.
         if (item == null && plugin.Prepare(player, new List<Need> { new Need { Name = name, Amount = 1 } })) item = source();
         if (item == null) return false;
-        var add = AccessTools.Method(station.GetType(), "RPC_AddFuel", new[] { typeof(long) }, null)!;
+        var add = AccessTools.Method(station.GetType(), "RPC_AddFuel", new[] { typeof(long) })!;
         // Acceptance is detected as any change in the fuel reading compared with before the
         // transfer.
         Move(inventory, item, () => StationAccess.Ready(station, player), () => (float)getter.Invoke(station, null)! != before,
@@ -94,9 +94,9 @@ internal static class StationTransfer
         if (item == null || !item.m_dropPrefab) return false;
         // Incompatible or disallowed items go to the game's own path.
         if (station.m_incompatibleItems.Any(c => c.m_item && c.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)) return true;
-        var allowed = AccessTools.Method(typeof(CookingStation), "IsItemAllowed", new[] { typeof(ItemDrop.ItemData) }, null)!;
+        var allowed = AccessTools.Method(typeof(CookingStation), "IsItemAllowed", new[] { typeof(ItemDrop.ItemData) })!;
         if (!(bool)allowed.Invoke(station, new object[] { item })) return true;
-        var getSlot = AccessTools.Method(typeof(CookingStation), "GetFreeSlot", null, null)!;
+        var getSlot = AccessTools.Method(typeof(CookingStation), "GetFreeSlot")!;
         int slot = (int)getSlot.Invoke(station, null)!;
         // When there is no free slot, the call is handled with result false and nothing is
         // debited.
@@ -105,7 +105,7 @@ internal static class StationTransfer
         // The slot captured above must be non-empty after the write. That is taken as proof the
         // station kept the item.
         Move(player.GetInventory(), item, () => StationAccess.Ready(station, player), () => zdo.GetString("slot" + slot, "") != "",
-            () => AccessTools.Method(typeof(CookingStation), "RPC_AddItem", null, null)!.Invoke(station,
+            () => AccessTools.Method(typeof(CookingStation), "RPC_AddItem")!.Invoke(station,
                 new object[] { ZDOMan.GetSessionID(), item.m_dropPrefab.name, item.m_cheated }));
         result = true; return false;
     }

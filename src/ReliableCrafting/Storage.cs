@@ -77,7 +77,7 @@ internal sealed class Storage : IDisposable
                 (kind == StorageKind.Boat && view.GetComponent<Ship>() == null))
                 return StorageKind.Unsupported;
         }
-        else if (((Component)chest).gameObject != ((Component)view).gameObject)
+        else if (chest.gameObject != view.gameObject)
             return StorageKind.Unsupported;
         return kind;
     }
@@ -285,8 +285,7 @@ internal sealed class Storage : IDisposable
         var view = View(chest!)!;
         if (requests.TryGetValue(chest!, out var pending))
         {
-            bool ownerReady = view.IsOwner();
-            if (pending.Ready(ownerReady, Time.unscaledTime))
+            if (pending.Ready(view.IsOwner(), Time.unscaledTime))
             {
                 plugin.AccessLog("approval consumed on action retry", chest!, pending.Owner); requests.Remove(chest!); return true;
             }
