@@ -83,7 +83,7 @@ namespace ReliableCrafting
             Logger.LogInfo("[Craft] Waiting automatically for chest access; recipe=" + ((Recipe)values[0]).name);
         }
 
-        internal void CancelPending(String reason)
+        internal void CancelPending(string reason)
         {
             PendingCraft cancelled = pendingCraft;
             if (cancelled == null) return;
@@ -147,13 +147,13 @@ namespace ReliableCrafting
             finally { resumingCraft = false; }
         }
 
-        internal void CraftLog(String phase, Recipe recipe, Player local, List<Need> needs)
+        internal void CraftLog(string phase, Recipe recipe, Player local, List<Need> needs)
         {
             if (Diagnostics == null || !Diagnostics.Value) return;
             try
             {
                 if (recipe != null) diagnosticRecipe = recipe.name;
-                String message = "[Craft diagnostic] t=" + Time.unscaledTime.ToString("F2") + "; recipe=" + diagnosticRecipe + "; phase=" + phase;
+                string message = "[Craft diagnostic] t=" + Time.unscaledTime.ToString("F2") + "; recipe=" + diagnosticRecipe + "; phase=" + phase;
                 if (local != null)
                 {
                     CraftingStation station = local.GetCurrentCraftingStation(); Inventory inventory = local.GetInventory();
@@ -179,7 +179,7 @@ namespace ReliableCrafting
                 Recipe recipe = AccessTools.Property(selected.GetType(), "Recipe").GetValue(selected, null) as Recipe;
                 if (recipe == null) return;
                 Button button = AccessTools.Field(typeof(InventoryGui), "m_craftButton").GetValue(gui) as Button;
-                String state = recipe.name + "; buttonInteractable=" + (button != null && button.interactable) + "; pending=" + HasPendingCraft + "; native=" + NativeCraft + "; faulted=" + faulted;
+                string state = recipe.name + "; buttonInteractable=" + (button != null && button.interactable) + "; pending=" + HasPendingCraft + "; native=" + NativeCraft + "; faulted=" + faulted;
                 if (!clicked && state == lastCraftSnapshot) return;
                 lastCraftSnapshot = state;
                 CraftLog((clicked ? "Craft click received; " : "UI ") + state, recipe, Player.m_localPlayer, null);
@@ -207,7 +207,7 @@ namespace ReliableCrafting
         internal int RecipeListDepth;
         private float nextMessage, nextDiagnostics;
         private bool rowRefreshFaulted;
-        private String diagnosticRecipe = "none";
+        private string diagnosticRecipe = "none";
 
         private void Awake()
         {
@@ -292,7 +292,7 @@ namespace ReliableCrafting
             catch (Exception ex) { Fault(ex); }
         }
 
-        internal int Count(Inventory inventory, String name, int quality, bool worldLevel)
+        internal int Count(Inventory inventory, string name, int quality, bool worldLevel)
         {
             int local = inventory.CountItems(name, quality, worldLevel); Player owner = Player.m_localPlayer;
             // During native crafting outside recipe-list building, only carried items count. This
@@ -303,7 +303,7 @@ namespace ReliableCrafting
             try { return checked(local + Storage.Count(owner, name, quality)); } catch (Exception ex) { Fault(ex); return local; }
         }
 
-        internal ItemDrop.ItemData Example(Inventory inventory, String name, int quality, bool equipped)
+        internal ItemDrop.ItemData Example(Inventory inventory, string name, int quality, bool equipped)
         {
             ItemDrop.ItemData local = inventory.GetItem(name, quality, equipped); Player owner = Player.m_localPlayer;
             if (local != null || (NativeCraft && RecipeListDepth == 0) || !Active(owner) || inventory != owner.GetInventory()) return local;
@@ -319,7 +319,7 @@ namespace ReliableCrafting
                 // upgrader-only resources are skipped.
                 if (requirement.m_resItem == null || (station != null ? requirement.m_upgraderResource != station.m_upgrader : requirement.m_upgraderResource)) continue;
                 int amount = checked(requirement.GetAmount(quality) * multiplier); if (amount <= 0) continue;
-                String name = requirement.m_resItem.m_itemData.m_shared.m_name;
+                string name = requirement.m_resItem.m_itemData.m_shared.m_name;
                 // For one-ingredient recipes, the first requirement and quality that can be met
                 // wins, searching from quality 0 upward. If none can be met, the method returns
                 // null, which Prepare reports as unavailable.
@@ -440,7 +440,7 @@ namespace ReliableCrafting
             try { return plugin.Storage.Ready(chest, local, radius); } catch (Exception ex) { plugin.Fault(ex); return false; }
         }
 
-        internal void Tell(String message)
+        internal void Tell(string message)
         {
             // Messages are rate-limited to one per 1.5 seconds. Later ones inside that window are
             // dropped, not queued, and are not logged either.
@@ -449,7 +449,7 @@ namespace ReliableCrafting
             Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "Reliable Crafting: " + message);
         }
 
-        internal void AccessLog(String action, Container chest, Int64 sender)
+        internal void AccessLog(string action, Container chest, long sender)
         {
             if (!Diagnostics.Value) return;
             ZNetView view = Storage.View(chest); ZDO zdo = view == null || !view.IsValid() ? null : view.GetZDO();
