@@ -77,7 +77,7 @@ namespace ReliableCrafting
         internal static IEnumerable<CodeInstruction> Replace(IEnumerable<CodeInstruction> instructions, bool ui, bool item)
         {
             var result = new List<CodeInstruction>();
-            int count = 0, getCalls = 0;
+            int countCalls = 0, getCalls = 0;
             var countMethod = AccessTools.Method(typeof(Inventory), "CountItems", new[] { typeof(string), typeof(int), typeof(bool) });
             var getMethod = AccessTools.Method(typeof(Inventory), "GetItem", new[] { typeof(string), typeof(int), typeof(bool) });
             foreach (var instruction in instructions)
@@ -101,13 +101,13 @@ namespace ReliableCrafting
                     // layout.
                     instruction.opcode = OpCodes.Call;
                     instruction.operand = AccessTools.Method(typeof(Hooks), ui ? "UiCount" : "Count");
-                    count++;
+                    countCalls++;
                 }
                 else if (item && instruction.Calls(getMethod)) { instruction.opcode = OpCodes.Call; instruction.operand = AccessTools.Method(typeof(Hooks), "Get"); getCalls++; }
                 result.Add(instruction);
             }
             // If the native body changes, refuse to register so vanilla cannot be partially bypassed.
-            if (count != 1 || (item && getCalls != 1)) throw new InvalidOperationException("Unsupported resource-check IL layout; assistance will not load.");
+            if (countCalls != 1 || (item && getCalls != 1)) throw new InvalidOperationException("Unsupported resource-check IL layout; assistance will not load.");
             return result;
         }
     }
@@ -536,20 +536,20 @@ namespace ReliableCrafting
             bool upgrades = station != null && station.m_upgrader;
             object selectedRow = Selected.GetValue(gui);
             GameObject selected = (GameObject)Element.GetValue(selectedRow, null);
-            for (int wanted = 0; wanted < rows.Count; wanted++)
+            for (int index = 0; index < rows.Count; index++)
             {
-                var row = rows[wanted];
+                var row = rows[index];
                 var recipe = (Recipe)Recipe.GetValue(row, null);
                 var item = (ItemDrop.ItemData)Item.GetValue(row, null);
                 var element = (GameObject)Element.GetValue(row, null);
                 if (recipe == null || element == null) continue;
                 // A maxed item counts only at an upgrading station or with no craft cost.
                 // Requirements are checked for the next quality level and a single craft.
-                bool own = (item == null || item.m_quality < item.m_shared.m_maxQuality || upgrades || nocost) && (nocost || player.HaveRequirements(recipe, false, item == null ? 1 : item.m_quality + 1, 1));
+                bool canCraft = (item == null || item.m_quality < item.m_shared.m_maxQuality || upgrades || nocost) && (nocost || player.HaveRequirements(recipe, false, item == null ? 1 : item.m_quality + 1, 1));
                 // Rows that already show the right state are left alone, so the colours are only
                 // touched when the state changes.
-                if (own == (bool)Available.GetValue(row, null)) continue;
-                Available.SetValue(row, own, null); rows[wanted] = row;
+                if (canCraft == (bool)Available.GetValue(row, null)) continue;
+                Available.SetValue(row, canCraft, null); rows[index] = row;
                 // GUI tuples are value types. Write a selected replacement back too, or
                 // Craft would still inspect the old snapshot despite the corrected row.
                 if (element == selected) Selected.SetValue(gui, row);
@@ -557,9 +557,9 @@ namespace ReliableCrafting
                 var icon = element.transform.Find("icon");
                 var label = title != null ? title.GetComponent<TMP_Text>() : null;
                 var image = icon != null ? icon.GetComponent<Image>() : null;
-                if (label != null) label.color = own ? Color.white : new Color(0.66f, 0.66f, 0.66f, 1f);
+                if (label != null) label.color = canCraft ? Color.white : new Color(0.66f, 0.66f, 0.66f, 1f);
                 // The icon for an unavailable recipe gets alpha 0.
-                if (image != null) image.color = own ? Color.white : new Color(1f, 0f, 1f, 0f);
+                if (image != null) image.color = canCraft ? Color.white : new Color(1f, 0f, 1f, 0f);
             }
         }
     }
@@ -600,10 +600,10 @@ namespace ReliableCrafting
             if (self == null || !self.Active(local) || !self.Cooking.Value || !Policy.SupportsCookingStation(__instance.name)) return true;
             try
             {
-                var station = __instance.GetComponent<ZNetView>();
+                var view = __instance.GetComponent<ZNetView>();
                 // A food station owned by another peer goes through the remote path. __state
                 // carries that attempt to the Finalizer.
-                if (Policy.IsFoodStation(__instance.name) && station != null && station.IsValid() && station.HasOwner() && !station.IsOwner())
+                if (Policy.IsFoodStation(__instance.name) && view != null && view.IsValid() && view.HasOwner() && !view.IsOwner())
                 {
                     string failure; bool ready = ReliableStationSafety.RemoteFoodInput.Begin(__instance, local, __1, out __state, out failure);
                     if (failure != null) self.Tell(failure); if (!ready) __result = false; return ready;

@@ -19,14 +19,14 @@ internal static class StationTransfer
         // anything is debited.
         if (!valid() || !inventory.ContainsItem(item) || item.m_stack <= 0)
             throw new InvalidOperationException("Transfer eligibility changed before debit.");
-        var before = inventory.GetAllItems();
-        int index = before.IndexOf(item), stack = item.m_stack;
+        var items = inventory.GetAllItems();
+        int index = items.IndexOf(item), stack = item.m_stack;
         // The stack is debited before the station write. A write that succeeds but then throws
         // still leaves exactly one unit consumed.
         item.m_stack--;
         // A stack that reaches zero leaves the list here. The catch block puts it back at its old
         // index.
-        if (item.m_stack == 0) before.Remove(item);
+        if (item.m_stack == 0) items.Remove(item);
         try
         {
             if (!valid()) throw new InvalidOperationException("Ownership/access changed before station commit.");
@@ -41,7 +41,7 @@ internal static class StationTransfer
             {
                 item.m_stack = stack;
                 // Math.Min keeps the insert in range when the list shrank while the write ran.
-                if (!before.Contains(item)) before.Insert(Math.Min(index, before.Count), item);
+                if (!items.Contains(item)) items.Insert(Math.Min(index, items.Count), item);
             }
             // The inventory is marked changed on both the failure and success paths, so listeners
             // always see the final state.

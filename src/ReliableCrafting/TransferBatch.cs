@@ -8,7 +8,7 @@ internal static class TransferBatch
 	/// </summary>
 	internal static void Execute<T>(System.Collections.Generic.IList<Move<T>> moves, System.Func<T, int> count, System.Action<T, int> setCount, System.Action<System.Collections.Generic.IList<T>> publish) where T : class
 	{
-		var sources = new System.Collections.Generic.Dictionary<System.Collections.Generic.IList<T>, System.Collections.Generic.List<T>>();
+		var snapshots = new System.Collections.Generic.Dictionary<System.Collections.Generic.IList<T>, System.Collections.Generic.List<T>>();
 		var oldCounts = new System.Collections.Generic.Dictionary<T, int>();
 		var needed = new System.Collections.Generic.Dictionary<T, int>();
 		var copies = new System.Collections.Generic.HashSet<T>();
@@ -26,8 +26,8 @@ internal static class TransferBatch
 			oldCounts[move.Item] = count(move.Item);
 			// Lists are snapshotted before any change so rollback can rebuild their exact
 			// contents.
-			if (!sources.ContainsKey(move.Source)) sources[move.Source] = new System.Collections.Generic.List<T>(move.Source);
-			if (!sources.ContainsKey(move.Destination)) sources[move.Destination] = new System.Collections.Generic.List<T>(move.Destination);
+			if (!snapshots.ContainsKey(move.Source)) snapshots[move.Source] = new System.Collections.Generic.List<T>(move.Source);
+			if (!snapshots.ContainsKey(move.Destination)) snapshots[move.Destination] = new System.Collections.Generic.List<T>(move.Destination);
 		}
 		try
 		{
@@ -39,18 +39,18 @@ internal static class TransferBatch
 				move.Destination.Add(move.Copy);
 			}
 			// Lists are published only after all moves succeed.
-			foreach (var list in sources.Keys) publish(list);
+			foreach (var list in snapshots.Keys) publish(list);
 		}
 		catch (System.Exception error)
 		{
 			foreach (var pair in oldCounts) setCount(pair.Key, pair.Value);
-			foreach (var pair in sources)
+			foreach (var pair in snapshots)
 			{
 				pair.Key.Clear();
 				foreach (var item in pair.Value) pair.Key.Add(item);
 			}
 			var failures = new System.Collections.Generic.List<System.Exception> { error };
-			foreach (var list in sources.Keys)
+			foreach (var list in snapshots.Keys)
 			{
 				// Every list is republished even if one fails; all errors are kept as inner
 				// exceptions with the original one first.
