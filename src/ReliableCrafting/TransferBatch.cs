@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace ReliableCrafting;
 
 internal static class TransferBatch
@@ -6,28 +9,28 @@ internal static class TransferBatch
 	/// Applies every move or none; on any failure counts and list contents are restored and
 	/// republished.
 	/// </summary>
-	internal static void Execute<T>(System.Collections.Generic.IList<Move<T>> moves, System.Func<T, int> count, System.Action<T, int> setCount, System.Action<System.Collections.Generic.IList<T>> publish) where T : class
+	internal static void Execute<T>(IList<Move<T>> moves, Func<T, int> count, Action<T, int> setCount, Action<IList<T>> publish) where T : class
 	{
-		var snapshots = new System.Collections.Generic.Dictionary<System.Collections.Generic.IList<T>, System.Collections.Generic.List<T>>();
-		var oldCounts = new System.Collections.Generic.Dictionary<T, int>();
-		var needed = new System.Collections.Generic.Dictionary<T, int>();
-		var copies = new System.Collections.Generic.HashSet<T>();
+		var snapshots = new Dictionary<IList<T>, List<T>>();
+		var oldCounts = new Dictionary<T, int>();
+		var needed = new Dictionary<T, int>();
+		var copies = new HashSet<T>();
 		foreach (var move in moves)
 		{
 			// Each copy must be distinct and new to its destination, and an item must be in its
 			// source, or nothing is changed.
-			if (move.Amount <= 0 || move.Item is null || move.Copy is null || ReferenceEquals(move.Item, move.Copy) || ReferenceEquals(move.Source, move.Destination) || !move.Source.Contains(move.Item) || move.Destination.Contains(move.Copy) || !copies.Add(move.Copy)) throw new System.InvalidOperationException("Invalid transfer plan.");
+			if (move.Amount <= 0 || move.Item is null || move.Copy is null || ReferenceEquals(move.Item, move.Copy) || ReferenceEquals(move.Source, move.Destination) || !move.Source.Contains(move.Item) || move.Destination.Contains(move.Copy) || !copies.Add(move.Copy)) throw new InvalidOperationException("Invalid transfer plan.");
 			needed.TryGetValue(move.Item, out var amount);
 			// Amounts for the same item add up, so two moves of 3 from a stack of 5 fail here
 			// instead of halfway through.
 			amount = checked(amount + move.Amount);
-			if (amount > count(move.Item)) throw new System.InvalidOperationException("Stock changed before transfer.");
+			if (amount > count(move.Item)) throw new InvalidOperationException("Stock changed before transfer.");
 			needed[move.Item] = amount;
 			oldCounts[move.Item] = count(move.Item);
 			// Lists are snapshotted before any change so rollback can rebuild their exact
 			// contents.
-			if (!snapshots.ContainsKey(move.Source)) snapshots[move.Source] = new System.Collections.Generic.List<T>(move.Source);
-			if (!snapshots.ContainsKey(move.Destination)) snapshots[move.Destination] = new System.Collections.Generic.List<T>(move.Destination);
+			if (!snapshots.ContainsKey(move.Source)) snapshots[move.Source] = new List<T>(move.Source);
+			if (!snapshots.ContainsKey(move.Destination)) snapshots[move.Destination] = new List<T>(move.Destination);
 		}
 		try
 		{
@@ -41,7 +44,7 @@ internal static class TransferBatch
 			// Lists are published only after all moves succeed.
 			foreach (var list in snapshots.Keys) publish(list);
 		}
-		catch (System.Exception error)
+		catch (Exception error)
 		{
 			foreach (var pair in oldCounts) setCount(pair.Key, pair.Value);
 			foreach (var pair in snapshots)
@@ -49,14 +52,14 @@ internal static class TransferBatch
 				pair.Key.Clear();
 				foreach (var item in pair.Value) pair.Key.Add(item);
 			}
-			var failures = new System.Collections.Generic.List<System.Exception> { error };
+			var failures = new List<Exception> { error };
 			foreach (var list in snapshots.Keys)
 			{
 				// Every list is republished even if one fails; all errors are kept as inner
 				// exceptions with the original one first.
-				try { publish(list); } catch (System.Exception failure) { failures.Add(failure); }
+				try { publish(list); } catch (Exception failure) { failures.Add(failure); }
 			}
-			throw new System.AggregateException("Transfer failed; original inventory references restored. Inspect inner errors for persistence failures.", failures);
+			throw new AggregateException("Transfer failed; original inventory references restored. Inspect inner errors for persistence failures.", failures);
 		}
 	}
 }
